@@ -506,7 +506,7 @@ namespace VideoSplicerClient
                     job.TtsVolume = double.TryParse(Api.Str(tts, "volume", "100"), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out ttsVol) ? Math.Max(0, Math.Min(3.0, ttsVol / 100.0)) : 1.0;
                     // Settings are written into the job's existing TtsSubtitle object; without a
                     // sub block its initial values stay.
-                    TtsSubtitleConfig st = job.TtsSubtitle;
+                    TtsSubtitleStyle st = job.TtsSubtitle;
                     Dictionary<string, object> sub = Api.Obj(tts, "sub");
                     if (sub != null)
                     {
@@ -578,7 +578,7 @@ namespace VideoSplicerClient
                 // every two seconds.
                 ren.Progress = (p, m) =>
                 {
-                    SetProgress(p);
+                    if (p >= 0) SetProgress(p);   // -1：只换提示文字，进度条保持不动
                     SetStatus(string.Format("第 {0}/{1} 支 · {2}", idxLocal + 1, items.Count, m));
                     ReportProgress(taskId, job.Seq, p, string.Format("第 {0}/{1} 支：{2}", idxLocal + 1, items.Count, m));
                 };
