@@ -1,0 +1,43 @@
+#!/usr/bin/env bash
+# Builds if needed and starts VideoSplicerClient.exe here: Mono under Xvfb (when no DISPLAY is set),
+# with ffmpeg.exe beside the exe, a Windows fonts stand-in, the stand-ins of stubs/bin first on PATH
+# and the video server replacement (stubs/server) on 127.0.0.1:${VS_SERVER_PORT:-8080}.
+set -e
+ROOT=$(cd "$(dirname "$0")" && pwd)
+BIN="$ROOT/bin/Debug/net48"
+PORT=${VS_SERVER_PORT:-8080}
+
+if [ ! -f "$BIN/VideoSplicerClient.exe" ] || [ -n "$(find "$ROOT/src" "$ROOT/stubs/WebView2" -newer "$BIN/VideoSplicerClient.exe" -name '*.cs' | head -1)" ]; then
+  dotnet build "$ROOT/VideoSplicerClient.csproj" -nologo -v q
+fi
+
+# Api.FindFfmpeg looks for ffmpeg.exe beside the exe
+ln -sf "$(command -v ffmpeg)" "$BIN/ffmpeg.exe"
+
+# Windows fonts stand-in: %SystemRoot%\Fonts with the preset font files, linked to Noto CJK
+mkdir -p "$BIN/SystemRoot/Fonts"
+NOTO=/usr/share/fonts/opentype/noto
+ln -sf $NOTO/NotoSansCJK-Regular.ttc "$BIN/SystemRoot/Fonts/msyh.ttc"
+ln -sf $NOTO/NotoSansCJK-Bold.ttc "$BIN/SystemRoot/Fonts/simhei.ttf"
+ln -sf $NOTO/NotoSerifCJK-Regular.ttc "$BIN/SystemRoot/Fonts/simkai.ttf"
+ln -sf $NOTO/NotoSerifCJK-Regular.ttc "$BIN/SystemRoot/Fonts/simfang.ttf"
+ln -sf $NOTO/NotoSerifCJK-Regular.ttc "$BIN/SystemRoot/Fonts/simsun.ttc"
+export SystemRoot="$BIN/SystemRoot"
+
+# the program's own settings file: only made when there is none yet
+[ -f "$BIN/client.ini" ] || printf 'server=http://127.0.0.1:%s\n' "$PORT" > "$BIN/client.ini"
+
+# video server replacement, unless something already answers on the port
+if ! python3 -c "import socket,sys; socket.create_connection(('127.0.0.1', $PORT), 1)" 2>/dev/null; then
+  python3 "$ROOT/stubs/server/server.py" "$PORT" >> "$BIN/server.log" 2>&1 &
+  for i in $(seq 50); do python3 -c "import socket; socket.create_connection(('127.0.0.1', $PORT), 1)" 2>/dev/null && break; sleep 0.1; done
+fi
+
+export PATH="$ROOT/stubs/bin:$PATH"
+export MONO_IOMAP=all
+cd "$BIN"
+if [ -z "$DISPLAY" ]; then
+  # a tray host, so that the NotifyIcon can be seen and clicked
+  exec xvfb-run -a -s "-screen 0 1280x800x24" bash -c 'trayer --edge bottom --align right --widthtype request --height 24 & exec mono VideoSplicerClient.exe "$@"' start "$@"
+fi
+exec mono VideoSplicerClient.exe "$@"
