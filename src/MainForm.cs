@@ -733,7 +733,7 @@ namespace VideoSplicerClient
             try
             {
                 string f = Path.Combine(ClientConfig.ExeDir, "run.log");
-                File.AppendAllText(f, DateTime.Now.ToString("yyyy-MM-dd ") + line + Environment.NewLine, new UTF8Encoding(true));
+                File.AppendAllText(f, DateTime.Now.ToString("yyyy-") + line + Environment.NewLine, new UTF8Encoding(true));
             }
             catch { }
         }
