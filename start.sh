@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Builds if needed and starts VideoSplicerClient.exe here: Mono under Xvfb (when no DISPLAY is set),
-# with ffmpeg.exe beside the exe, a Windows fonts stand-in, the stand-ins of stubs/bin first on PATH
-# and the video server replacement (stubs/server) on 127.0.0.1:${VS_SERVER_PORT:-8080}.
+# with ffmpeg.exe beside the exe, a Windows fonts stand-in, the stand-ins of stubs/bin first on PATH,
+# the video server replacement (stubs/server) on 127.0.0.1:${VS_SERVER_PORT:-8080} and, once
+# stubs/hosts/setup.sh has run, the update, file and font host replacement on 127.0.0.1:443.
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 BIN="$ROOT/bin/Debug/net48"
@@ -31,6 +32,12 @@ export SystemRoot="$BIN/SystemRoot"
 if ! python3 -c "import socket,sys; socket.create_connection(('127.0.0.1', $PORT), 1)" 2>/dev/null; then
   python3 "$ROOT/stubs/server/server.py" "$PORT" >> "$BIN/server.log" 2>&1 &
   for i in $(seq 50); do python3 -c "import socket; socket.create_connection(('127.0.0.1', $PORT), 1)" 2>/dev/null && break; sleep 0.1; done
+fi
+
+# update, file and font host replacement, once stubs/hosts/setup.sh has made its certificate
+if [ -f "$ROOT/stubs/hosts/ca/server.crt" ] && ! python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null; then
+  python3 "$ROOT/stubs/hosts/server.py" 443 >> "$BIN/hosts.log" 2>&1 &
+  sleep 0.5
 fi
 
 export PATH="$ROOT/stubs/bin:$PATH"
