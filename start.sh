@@ -3,6 +3,7 @@
 # with ffmpeg.exe beside the exe, a Windows fonts stand-in, the stand-ins of stubs/bin first on PATH,
 # the video server replacement (stubs/server) on 127.0.0.1:${VS_SERVER_PORT:-8080} and, once
 # stubs/hosts/setup.sh has run, the update, file and font host replacement on 127.0.0.1:443.
+# `start.sh --test` runs the tests in the same surroundings instead.
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 BIN="$ROOT/bin/Debug/net48"
@@ -42,6 +43,11 @@ fi
 
 export PATH="$ROOT/stubs/bin:$PATH"
 export MONO_IOMAP=all
+if [ "$1" = "--test" ]; then
+  # the tests, in the same surroundings, under their own Xvfb
+  shift
+  exec xvfb-run -a -s "-screen 0 1280x800x24" dotnet test "$ROOT/tests/VideoSplicerClient.Tests" "$@"
+fi
 cd "$BIN"
 if [ -z "$DISPLAY" ]; then
   # a tray host, so that the NotifyIcon can be seen and clicked

@@ -4,7 +4,7 @@ client_api.php (login, heartbeat, claim, release, progress, output_done, task_do
 index.php (the material library page), upload.php, tpl.php?list=1 and /media/.
 Python 3 standard library only; listens on 127.0.0.1.
 
-    python3 stubs/server/server.py [port]        (default 8080)
+    python3 stubs/server/server.py [port [root]]   (default 8080; root holds data/ and media/, default here)
 
 Data a person writes, in data/: users.json (names and passwords), server.json (min_version),
 tpl.json (text templates), tasks/*.json (one task a file; "cancelled": true cancels it on the web
@@ -16,8 +16,10 @@ import copy, glob, html, json, os, secrets, sys, threading, time, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-DATA = os.path.join(HERE, 'data')
-MEDIA = os.path.join(HERE, 'media')
+# arguments: port (default 8080) and the folder holding data/ and media/ (default: beside this file)
+ROOT = sys.argv[2] if len(sys.argv) > 2 else HERE
+DATA = os.path.join(ROOT, 'data')
+MEDIA = os.path.join(ROOT, 'media')
 STATE = os.path.join(DATA, 'state.json')
 LOCK = threading.Lock()
 TYPES = {'.mp4': 'video/mp4', '.m4a': 'audio/mp4', '.mp3': 'audio/mpeg', '.wav': 'audio/wav',

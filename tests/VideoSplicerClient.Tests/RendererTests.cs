@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace VideoSplicerClient.Tests
+{
+    /// <summary>J8: Renderer.Run as MainForm.DoTask sets it up, on clips made here with ffmpeg.</summary>
+    public class RendererTests
+    {
+        private static Renderer NewRenderer(string dir)
+        {
+            ClientConfig.TmpRootOverride = Path.Combine(dir, "tmp");
+            ClientConfig.CacheRootOverride = Path.Combine(dir, "cache");
+            var ren = new Renderer(Tools.FfmpegPath);
+            ren.SetTarget(360, 640, 25, 28, "ultrafast");
+            return ren;
+        }
+
+        [Fact]
+        public void RunMakesTheVideoWithTextsTransitionMusicAndEmbeddedCover()
+        {
+            string dir = Tools.NewDir("render");
+            string a = Tools.Clip(dir, "a.mp4", "blue", 640, 360, 2, true);
+            string b = Tools.Clip(dir, "b.mp4", "green", 360, 640, 2, false);
+            string music = Path.Combine(dir, "music.mp3");
+            Tools.Ffmpeg("-f lavfi -i sine=frequency=220:duration=6 \"" + music + "\"");
+            string cover = Path.Combine(dir, "cover.jpg");
+            Tools.Ffmpeg("-f lavfi -i color=c=red:s=360x640 -frames:v 1 \"" + cover + "\"");
+
+            var job = new RenderJob { TaskId = 1, Seq = 1, FileName = "out.mp4", WorkTitle = "作品", KeepAudio = true };
+            job.ClipUrls.Add(a); job.ClipUrls.Add(b);
+            job.ClipTexts.Add(new List<TextItem> { new TextItem { Content = "第一段", Size = 90, Color = "#FFFFFF", Pos = "mc", Anim = "none" } });
+            job.ClipTexts.Add(new List<TextItem>());
+            job.TransitionType = "dissolve"; job.TransitionDurationSec = 0.5;
+            job.BgmUrl = music;
+            job.CoverImageUrl = cover;
+            job.CoverTexts.Add(new TextItem { Content = "封面", Size = 120 });
+            var ren = NewRenderer(dir);
+            var log = new List<string>();
+            ren.Log = log.Add;
+
+            RenderResult res = ren.Run(job, Path.Combine(dir, "out"));
+
+            Assert.True(res.Ok, res.Message + "\n" + string.Join("\n", log));
+            Assert.Equal(Path.Combine(dir, "out", "作品", "out.mp4"), res.LocalPath);
+            Assert.True(res.HasEmbeddedCover);
+            // two 2 s clips overlapping by the 0.5 s dissolve
+            Assert.InRange(Tools.Duration(res.LocalPath), 3.2, 3.8);
+            string probe = Tools.Probe(res.LocalPath);
+            Assert.Contains("codec_name=h264", probe);
+            Assert.Contains("codec_type=audio", probe);
+            Assert.Contains("DISPOSITION:attached_pic=1", probe);
+            Assert.Contains("width=360\nheight=640", probe);
+            // the white text over the blue clip makes bright pixels; the plain green clip has none
+            Assert.Contains(Tools.Frame(res.LocalPath, 0.8), g => g > 200);
+            Assert.DoesNotContain(Tools.Frame(res.LocalPath, 3.2), g => g > 200);
+        }
+
+        [Fact]
+        public void RunFailsWithTheCodesMessageWhenThereIsNothingToRender()
+        {
+            string dir = Tools.NewDir("render-empty");
+            var job = new RenderJob { FileName = "x.mp4", WorkTitle = "w" };
+            RenderResult res = NewRenderer(dir).Run(job, Path.Combine(dir, "out"));
+            Assert.False(res.Ok);
+            Assert.Equal("方案里没有素材", res.Message);
+        }
+
+        [Fact]
+        public void RunFailsWhenAClipCannotBeRead()
+        {
+            string dir = Tools.NewDir("render-bad");
+            string bad = Path.Combine(dir, "bad.mp4");
+            File.WriteAllText(bad, "not a video");
+            var job = new RenderJob { FileName = "x.mp4", WorkTitle = "w" };
+            job.ClipUrls.Add(bad);
+            RenderResult res = NewRenderer(dir).Run(job, Path.Combine(dir, "out"));
+            Assert.False(res.Ok);
+            Assert.False(File.Exists(Path.Combine(dir, "out", "w", "x.mp4")));
+        }
+    }
+}
