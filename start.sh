@@ -29,17 +29,20 @@ export SystemRoot="$BIN/SystemRoot"
 # the program's own settings file: only made when there is none yet
 [ -f "$BIN/client.ini" ] || printf 'server=http://127.0.0.1:%s\n' "$PORT" > "$BIN/client.ini"
 
-# video server replacement, unless something already answers on the port
-if ! python3 -c "import socket,sys; socket.create_connection(('127.0.0.1', $PORT), 1)" 2>/dev/null; then
-  python3 "$ROOT/stubs/server/server.py" "$PORT" >> "$BIN/server.log" 2>&1 &
-  for i in $(seq 50); do python3 -c "import socket; socket.create_connection(('127.0.0.1', $PORT), 1)" 2>/dev/null && break; sleep 0.1; done
-fi
+# true when something answers on 127.0.0.1:PORT
+listening() { python3 -c "import socket, sys; socket.create_connection(('127.0.0.1', int(sys.argv[1])), 1)" "$1" 2>/dev/null; }
+# serve PORT LOG SCRIPT ARGS...: starts a replacement unless its port answers, and waits until it does
+serve() {
+  local port=$1 log=$2; shift 2
+  listening "$port" && return
+  python3 "$@" >> "$log" 2>&1 &
+  for i in $(seq 50); do listening "$port" && break; sleep 0.1; done
+}
 
+# video server replacement
+serve "$PORT" "$BIN/server.log" "$ROOT/stubs/server/server.py" "$PORT"
 # update, file and font host replacement, once stubs/hosts/setup.sh has made its certificate
-if [ -f "$ROOT/stubs/hosts/ca/server.crt" ] && ! python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null; then
-  python3 "$ROOT/stubs/hosts/server.py" 443 >> "$BIN/hosts.log" 2>&1 &
-  sleep 0.5
-fi
+if [ -f "$ROOT/stubs/hosts/ca/server.crt" ]; then serve 443 "$BIN/hosts.log" "$ROOT/stubs/hosts/server.py" 443; fi
 
 export PATH="$ROOT/stubs/bin:$PATH"
 export MONO_IOMAP=all

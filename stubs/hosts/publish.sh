@@ -3,9 +3,8 @@
 # updates/client/latest.json from them, with their SHA-256:
 #   publish.sh APP_VERSION APP FFMPEG_VERSION [FONT_FILE...]
 # APP is the program package: a zip, or a folder (such as the build output) whose .exe, .dll and
-# .config files are zipped here, or "-" to
-# leave the entry out. ffmpeg.exe is FfmpegLauncher.cs built with mcs (FFMPEG_VERSION "-" leaves it
-# out). Fonts go to cdn.example/fonts/.
+# .config files are zipped here, or "-" to leave the entry out. ffmpeg.exe is FfmpegLauncher.cs
+# built with mcs (FFMPEG_VERSION "-" leaves it out). Fonts go to cdn.example/fonts/.
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
 WWW="$HERE/www"
