@@ -1294,8 +1294,8 @@ namespace VideoSplicerClient
         {
             // Builds one drawtext filter. ff and tf must already be escaped for filter syntax by
             // the caller (forward slashes, colons as \:). The text is read from a file, so quotes,
-            // commas and colons in user text never reach the filter parser; callers only double %
-            // when writing that file.
+            // commas and colons in user text never reach the filter parser; callers only write % as
+            // \% in that file.
             var result = new System.Text.StringBuilder();
             result.Append("drawtext=fontfile='").Append(ff).Append("'");
             result.Append(":textfile='").Append(tf).Append("'");
@@ -1384,7 +1384,7 @@ namespace VideoSplicerClient
             // font colour equals the box colour, so the glyphs vanish into the box and only the
             // box shows beneath the pieces drawn afterwards.
             string bgtf = Path.Combine(dir, prefix + "_box" + index + ".txt");
-            File.WriteAllText(bgtf, (text ?? "").Replace("%", "%%"), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(bgtf, (text ?? "").Replace("%", "\\%"), new System.Text.UTF8Encoding(false));
             // The same filter-path escaping as FilterPath: slashes forward and colons as \:, so a
             // drive letter does not end the option.
             string bgTfNorm = bgtf.Replace("\\", "/").Replace(":", "\\:");
@@ -2528,7 +2528,7 @@ namespace VideoSplicerClient
                                         if (ch == ' ') continue;                          // 空格不画
                                         string cs = (ci * delay).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                                         string ctf = Path.Combine(dir, prefix + "_c" + segIdx + "_" + ci + ".txt");
-                                        File.WriteAllText(ctf, ch.ToString().Replace("%", "%%"), new System.Text.UTF8Encoding(false));
+                                        File.WriteAllText(ctf, ch.ToString().Replace("%", "\\%"), new System.Text.UTF8Encoding(false));
                                         // A character's position is the block corner plus its
                                         // column times the font size, and its line times 1.35 em.
                                         int cx = block[0] + (int)Math.Round(cols[ci] * fsFinal);
@@ -2605,7 +2605,7 @@ namespace VideoSplicerClient
                                     if (lineText.Length == 0) continue;
                                     string cs = (i * per).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                                     string ctf = Path.Combine(dir, prefix + "_l" + segIdx + "_" + i + ".txt");
-                                    File.WriteAllText(ctf, lineText.Replace("%", "%%"), new System.Text.UTF8Encoding(false));
+                                    File.WriteAllText(ctf, lineText.Replace("%", "\\%"), new System.Text.UTF8Encoding(false));
                                     string alphaL = string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                         @"min((t-{0})/{1:0.00},1)", cs, lDur);
                                     int yL0 = block[1] + (int)Math.Round(i * fsFinal * 1.35);
@@ -2637,7 +2637,7 @@ namespace VideoSplicerClient
                                             if (ch != ' ')
                                             {
                                                 string lch = Path.Combine(dir, prefix + "_l" + segIdx + "_" + i + "_s" + cIdx + ".txt");
-                                                File.WriteAllText(lch, ch.ToString().Replace("%", "%%"),
+                                                File.WriteAllText(lch, ch.ToString().Replace("%", "\\%"),
                                                     new System.Text.UTF8Encoding(false));
                                                 string lchn = lch.Replace("\\", "/").Replace(":", "\\:");
                                                 chains.Add(DrawtextFragment(ff, lchn, fsFinal, colorHex,
@@ -2668,8 +2668,8 @@ namespace VideoSplicerClient
                     {
                         if (li > 0) sbAll.Append('\n');
                         // drawtext expands % sequences in its text, so a literal % is written as
-                        // %%.
-                        sbAll.Append(lines[li].Replace("%", "%%"));
+                        // \%.
+                        sbAll.Append(lines[li].Replace("%", "\\%"));
                     }
                     string tmpText = sbAll.ToString();
                     string tf = Path.Combine(dir, prefix + "_t" + segIdx + ".txt");
@@ -2706,7 +2706,7 @@ namespace VideoSplicerClient
                                 if (sch != ' ')
                                 {
                                     string ctf = Path.Combine(dir, prefix + "_t" + segIdx + "_s" + ci2 + ".txt");
-                                    File.WriteAllText(ctf, sch.ToString().Replace("%", "%%"),
+                                    File.WriteAllText(ctf, sch.ToString().Replace("%", "\\%"),
                                         new System.Text.UTF8Encoding(false));
                                     string ctn = ctf.Replace("\\", "/").Replace(":", "\\:");
                                     chains.Add(DrawtextFragment(ff, ctn, fsFinal, colorHex,

@@ -30,7 +30,7 @@ namespace VideoSplicerClient.Tests
 
             var job = new RenderJob { TaskId = 1, Seq = 1, FileName = "out.mp4", WorkTitle = "作品", KeepAudio = true };
             job.ClipUrls.Add(a); job.ClipUrls.Add(b);
-            job.ClipTexts.Add(new List<TextItem> { new TextItem { Content = "第一段", Size = 90, Color = "#FFFFFF", Pos = "mc", Anim = "none" } });
+            job.ClipTexts.Add(new List<TextItem> { new TextItem { Content = "第一段 50%", Size = 90, Color = "#FFFFFF", Pos = "mc", Anim = "none" } });
             job.ClipTexts.Add(new List<TextItem>());
             job.TransitionType = "dissolve"; job.TransitionDurationSec = 0.5;
             job.BgmUrl = music;
@@ -52,7 +52,7 @@ namespace VideoSplicerClient.Tests
             Assert.Contains("codec_type=audio", probe);
             Assert.Contains("DISPOSITION:attached_pic=1", probe);
             Assert.Contains("width=360\nheight=640", probe);
-            // the white text over the blue clip makes bright pixels; the plain green clip has none
+            // the white text (with its %) over the blue clip makes bright pixels; the plain green clip has none
             Assert.Contains(Tools.Frame(res.LocalPath, 0.8), g => g > 200);
             Assert.DoesNotContain(Tools.Frame(res.LocalPath, 3.2), g => g > 200);
         }
