@@ -425,7 +425,7 @@ namespace VideoSplicerClient
             // An empty preset is replaced with veryfast, just as a missing one is.
             string preset = Api.Str(task, "preset", "veryfast"); if (preset == "") preset = "veryfast";
             double bgmVol = 0.35;
-            try { bgmVol = Convert.ToDouble(Api.Str(task, "bgm_volume", "0.35")); } catch { }
+            try { bgmVol = Convert.ToDouble(Api.Str(task, "bgm_volume", "0.35"), CultureInfo.InvariantCulture); } catch { }
 
             Dictionary<string, object> tr = Api.Obj(task, "transition");
             string trType = tr == null ? "none" : Api.Str(tr, "type", "none");
@@ -810,6 +810,8 @@ namespace VideoSplicerClient
                 {
                     try
                     {
+                        // 回退目录里是没转移走的成片，不清
+                        if (Path.GetFileName(d).StartsWith("_成片_待转移_")) { continue; }
                         DateTime last = Directory.GetLastWriteTime(d);
                         if ((DateTime.Now - last).TotalMinutes < 60) { continue; }
                         Directory.Delete(d, true);

@@ -225,12 +225,14 @@ namespace VideoSplicerClient {
       try {
         CoreWebView2 core = _wv.CoreWebView2;
         // 页面里的窗口打开（target=_blank）也在同一个客户端窗口里打开，不弹系统浏览器
-        // 站外地址交给系统浏览器打开
+        // 站外的 http/https 地址交给系统浏览器打开，其他协议（本机文件、程序等）不打开
         core.NewWindowRequested += delegate(object s2, CoreWebView2NewWindowRequestedEventArgs a2) {
           a2.Handled = true;
           try {
+            Uri u;
             if (IsServerOrigin(a2.Uri)) core.Navigate(a2.Uri);
-            else System.Diagnostics.Process.Start(a2.Uri);
+            else if (Uri.TryCreate(a2.Uri, UriKind.Absolute, out u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
+              System.Diagnostics.Process.Start(a2.Uri);
           } catch { }
         };
         // 本机视频处理只提供给素材库自己的页面

@@ -586,6 +586,8 @@ namespace VideoSplicerClient
                         try { p.Kill(); p.WaitForExit(8000); } catch {}
                         LastError = "ffmpeg 超时"; return false;
                     }
+                    // The untimed wait returns only once the asynchronous stderr reads are done.
+                    p.WaitForExit();
                     if (p.ExitCode != 0) { lock (err) { LastError = err.ToString(); } return false; }
                     return true;
                 }

@@ -37,7 +37,7 @@ namespace VideoSplicerClient
         /// <summary>
         /// AuthServerUrl and AuthToken work together in Download: the token is attached as a login
         /// cookie only when a download URL has the same host and a compatible port as this server
-        /// URL.
+        /// URL, and is https itself when this server URL is.
         /// </summary>
         public string AuthServerUrl = "";
         public string AuthToken = "";
@@ -773,7 +773,7 @@ namespace VideoSplicerClient
         }
 
         // 清理遗留的工作目录：上次客户端异常退出会把半成品留在临时目录里，越积越大。
-        // 每个进程清一次：临时目录下 6 小时无写入的子目录一律删除，缓存目录除外。
+        // 每个进程清一次：临时目录下 6 小时无写入的子目录一律删除，缓存目录和成片回退目录除外。
         private static void CleanStaleOnce()
         {
             // The static flag makes this run once per process; a folder that cannot be deleted is
@@ -799,6 +799,8 @@ namespace VideoSplicerClient
                             if (dnorm.Length > 0 && (dnorm == cacheRoot || dnorm.StartsWith(cacheRoot, StringComparison.OrdinalIgnoreCase)))
                                 continue;
                         }
+                        // 回退目录里是没转移走的成片，不清
+                        if (Path.GetFileName(dir).StartsWith("_成片_待转移_")) continue;
                         // Age is taken from the folder's own LastWriteTime; folders touched within
                         // the last six hours, such as a render in progress, are kept.
                         var fi = new DirectoryInfo(dir);
@@ -1611,7 +1613,7 @@ namespace VideoSplicerClient
                             var ly = new TplLayer();
                             ly.Dx = TplNum(ld, "dx"); ly.Dy = TplNum(ld, "dy");
                             ly.Fill = ParseTplFill(ld["fill"] as System.Collections.Generic.Dictionary<string, object>);
-                            var st = ld["stroke"] as System.Collections.Generic.Dictionary<string, object>;
+                            var st = Api.Obj(ld, "stroke");
                             if (st != null) { ly.Stroke = new TplStroke(); ly.Stroke.Fill = ParseTplFill(st["fill"] as System.Collections.Generic.Dictionary<string, object>); ly.Stroke.Width = TplNum(st, "width"); }
                             s.Layers.Add(ly);
                         }
@@ -3699,6 +3701,8 @@ namespace VideoSplicerClient
                         try { p.Kill(); p.WaitForExit(8000); } catch { }
                         return false;
                     }
+                    // The untimed wait returns only once the asynchronous stderr reads are done.
+                    p.WaitForExit();
                     // On a non-zero exit, collected stderr becomes LastError; a success leaves
                     // LastError as it was.
                     if (p.ExitCode != 0) { LastError = err.ToString(); return false; }
@@ -3734,16 +3738,19 @@ namespace VideoSplicerClient
                     request.Method = "GET"; request.Timeout = 30000; request.ReadWriteTimeout = 60000;
                     // 关掉代理自动探测：不可达的 PAC 代理会让请求卡住。
                     request.Proxy = null; request.UserAgent = "VideoSplicerClient/1.0";
-                    // 登录 Cookie 只发给与 AuthServerUrl 同主机、同端口（或同为 80/443）的下载地址。
+                    // 登录 Cookie 只发给与 AuthServerUrl 同主机、同端口（或同为 80/443）的下载地址；
+                    // 服务器是 https 时不经明文 http 发送。
                     Uri reqUri, authUri;
                     // The login token goes only to the auth server's host. Ports must match,
-                    // except that 80 and 443 count as one; for example, a server on port 443 and a
-                    // download on port 80 of the same host still get the cookie.
+                    // except that 80 and 443 count as one; for example, a server on port 80 and a
+                    // download on port 443 of the same host still get the cookie. A token from an
+                    // https server never goes over plain http.
                     if (!string.IsNullOrEmpty(AuthToken)
                         && Uri.TryCreate(url, UriKind.Absolute, out reqUri)
                         && Uri.TryCreate(AuthServerUrl, UriKind.Absolute, out authUri)
                         && string.Equals(reqUri.Host, authUri.Host, StringComparison.OrdinalIgnoreCase)
-                        && (reqUri.Port == authUri.Port || (reqUri.Port == 80 || reqUri.Port == 443) && (authUri.Port == 80 || authUri.Port == 443)))
+                        && (reqUri.Port == authUri.Port || (reqUri.Port == 80 || reqUri.Port == 443) && (authUri.Port == 80 || authUri.Port == 443))
+                        && (authUri.Scheme != Uri.UriSchemeHttps || reqUri.Scheme == Uri.UriSchemeHttps))
                     {
                         request.CookieContainer = new CookieContainer();
                         var ck = new Cookie("zd_token", AuthToken) { Path = "/" };

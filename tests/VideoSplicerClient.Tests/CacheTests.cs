@@ -41,7 +41,8 @@ namespace VideoSplicerClient.Tests
             var cfg = new ClientConfig { Server = "http://127.0.0.1:9", TmpRoot = Path.Combine(dir, "tmp"), CacheRoot = Path.Combine(dir, "cache") };
             ClientConfig.TmpRootOverride = cfg.TmpRoot; ClientConfig.CacheRootOverride = cfg.CacheRoot;
             string idle = Directory.CreateDirectory(Path.Combine(cfg.TmpRoot, "t1_1_old")).FullName;
-            Directory.SetLastWriteTime(idle, DateTime.Now.AddMinutes(-61));
+            string moved = Directory.CreateDirectory(Path.Combine(cfg.TmpRoot, "_成片_待转移_20261201_080000")).FullName;
+            foreach (string d in new[] { idle, moved }) Directory.SetLastWriteTime(d, DateTime.Now.AddMinutes(-61));
             string busy = Directory.CreateDirectory(Path.Combine(cfg.TmpRoot, "t2_1_new")).FullName;
             Directory.CreateDirectory(Path.Combine(cfg.CacheRoot, "video"));
             File.WriteAllBytes(Path.Combine(cfg.CacheRoot, "video", "a.mp4"), new byte[2048]);
@@ -60,6 +61,7 @@ namespace VideoSplicerClient.Tests
 
             Assert.False(Directory.Exists(idle));
             Assert.True(Directory.Exists(busy));
+            Assert.True(Directory.Exists(moved));
             Assert.Equal(0, Renderer.CacheCount());
             Assert.Contains("素材缓存已清空：删了 2 个文件", File.ReadAllText(RunLog));
         }

@@ -34,10 +34,18 @@ namespace VideoSplicerClient.Tests
                 server.AddTask(7001, "{\"task_id\": 7001, \"work_title\": \"测试作品\", \"keep_audio\": 1, \"target_w\": 240, \"target_h\": 320," +
                     " \"fps\": 25, \"crf\": 30, \"preset\": \"ultrafast\", \"transition\": {\"type\": \"wipe_left\", \"duration_sec\": 0.4}," +
                     " \"items\": [{\"seq\": 1, \"file_name\": \"片1.mp4\", \"clips\": [{\"url\": \"/media/a.mp4\", \"texts\": [{\"content\": \"你好\", \"size\": 60}]}, {\"url\": \"/media/b.mp4\"}]}]}");
-                using (var client = new Client(SignedIn(server)).Start())
+                using (var client = new Client(SignedIn(server)))
                 {
+                    // leftovers of an earlier run: a stale work folder, and a video saved to the temp fallback folder
+                    string stale = Directory.CreateDirectory(Path.Combine(client.Dir, "out", "_tmp", "t1_1_old")).FullName;
+                    string moved = Directory.CreateDirectory(Path.Combine(client.Dir, "out", "_tmp", "_成片_待转移_20261201_080000")).FullName;
+                    File.WriteAllText(Path.Combine(moved, "片1.mp4"), "");
+                    foreach (string d in new[] { stale, moved }) Directory.SetLastWriteTime(d, System.DateTime.Now.AddHours(-7));
+                    client.Start();
                     client.WaitLog("程序已启动，账号：demo", 60);
                     client.WaitLog("任务 #7001 结束，成功 1/1 支", 180);
+                    Assert.False(Directory.Exists(stale));
+                    Assert.True(File.Exists(Path.Combine(moved, "片1.mp4")));
                     string video = Path.Combine(client.Dir, "out", "测试作品", "片1.mp4");
                     Assert.InRange(Tools.Duration(video), 3.3, 3.9);
                     string state = server.State;

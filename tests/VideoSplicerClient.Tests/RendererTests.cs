@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace VideoSplicerClient.Tests
@@ -78,6 +80,66 @@ namespace VideoSplicerClient.Tests
             RenderResult res = NewRenderer(dir).Run(job, Path.Combine(dir, "out"));
             Assert.False(res.Ok);
             Assert.False(File.Exists(Path.Combine(dir, "out", "w", "x.mp4")));
+        }
+
+        [Fact]
+        public void RunDrawsATemplateTextWhoseLayersHaveNoStroke()
+        {
+            string dir = Tools.NewDir("render-tpl");
+            var job = new RenderJob { FileName = "t.mp4", WorkTitle = "w" };
+            job.ClipUrls.Add(Tools.Clip(dir, "a.mp4", "blue", 360, 640, 1, false));
+            job.ClipTexts.Add(new List<TextItem> { new TextItem { Content = "模板", Size = 120, Pos = "mc", Tpl = "plain" } });
+            using (var server = new VideoServer("srv-tpl"))
+            {
+                File.WriteAllText(Path.Combine(server.Root, "data", "tpl.json"), "[{\"id\": \"plain\", \"fill\": {\"type\": \"solid\", \"color\": \"#FFFFFF\"}," +
+                    " \"layers\": [{\"dx\": 0, \"dy\": 0, \"fill\": {\"type\": \"solid\", \"color\": \"#FFFFFF\"}}]}]");
+                server.Start();
+                var ren = NewRenderer(dir);
+                ren.TplUrl = server.Url + "/tpl.php?list=1";
+                RenderResult res = ren.Run(job, Path.Combine(dir, "out"));
+                Assert.True(res.Ok, res.Message);
+                Assert.Contains(Tools.Frame(res.LocalPath, 0.5), g => g > 200);
+            }
+        }
+
+        [Fact]
+        public void DownloadsCarryTheLoginCookieFromAnHttpServerButNotFromAnHttpsOneOverPlainHttp()
+        {
+            string dir = Tools.NewDir("render-cookie");
+            byte[] clip = File.ReadAllBytes(Tools.Clip(dir, "a.mp4", "blue", 360, 640, 1, false));
+            int port = Repo.FreePort();
+            var cookies = new List<string>();
+            using (var http = new HttpListener())
+            {
+                http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                http.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext c = http.GetContext();
+                            lock (cookies) cookies.Add(c.Request.Headers["Cookie"] ?? "");
+                            c.Response.ContentLength64 = clip.Length;
+                            c.Response.OutputStream.Write(clip, 0, clip.Length);
+                            c.Response.Close();
+                        }
+                    }
+                    catch { }
+                }) { IsBackground = true }.Start();
+                foreach (string scheme in new[] { "http", "https" })
+                {
+                    var job = new RenderJob { FileName = scheme + ".mp4", WorkTitle = "w" };
+                    job.ClipUrls.Add("http://127.0.0.1:" + port + "/" + scheme + ".mp4");
+                    var ren = NewRenderer(dir);
+                    ren.AuthServerUrl = scheme + "://127.0.0.1:" + port; ren.AuthToken = "tok";
+                    Assert.True(ren.Run(job, Path.Combine(dir, "out")).Ok);
+                }
+            }
+            Assert.Equal(2, cookies.Count);
+            Assert.Contains("zd_token=tok", cookies[0]);
+            Assert.DoesNotContain("zd_token", cookies[1]);
         }
     }
 }
