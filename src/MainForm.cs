@@ -811,7 +811,7 @@ namespace VideoSplicerClient
                     try
                     {
                         // 回退目录里是没转移走的成片，不清
-                        if (Path.GetFileName(d).StartsWith("_成片_待转移_")) { continue; }
+                        if (Path.GetFileName(d).StartsWith(Renderer.FallbackDirPrefix)) { continue; }
                         DateTime last = Directory.GetLastWriteTime(d);
                         if ((DateTime.Now - last).TotalMinutes < 60) { continue; }
                         Directory.Delete(d, true);

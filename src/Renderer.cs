@@ -800,7 +800,7 @@ namespace VideoSplicerClient
                                 continue;
                         }
                         // 回退目录里是没转移走的成片，不清
-                        if (Path.GetFileName(dir).StartsWith("_成片_待转移_")) continue;
+                        if (Path.GetFileName(dir).StartsWith(FallbackDirPrefix)) continue;
                         // Age is taken from the folder's own LastWriteTime; folders touched within
                         // the last six hours, such as a render in progress, are kept.
                         var fi = new DirectoryInfo(dir);
@@ -813,6 +813,9 @@ namespace VideoSplicerClient
             }
             catch { /* 清理失败直接跳过——是优化项，不影响主流程 */ }
         }
+
+        // 成片回退目录的名字前缀：两处临时目录清理按它跳过这些目录。
+        internal const string FallbackDirPrefix = "_成片_待转移_";
 
         // 保存目录层层兜底：目标目录重试创建 4 次 → 临时目录下的 _成片_待转移_时间戳。
         // 每次失败都写日志，方便回查；全部失败返回 false。
@@ -847,7 +850,7 @@ namespace VideoSplicerClient
             {
                 // The fallback sits under the temp root with a per-second timestamp, so repeated
                 // fallbacks within the same second share one folder.
-                string fallback = Path.Combine(TempRoot(), "_成片_待转移_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+                string fallback = Path.Combine(TempRoot(), FallbackDirPrefix + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                 Directory.CreateDirectory(fallback);
                 if (Directory.Exists(fallback))
                 {
