@@ -226,24 +226,24 @@ namespace VideoSplicerClient {
         CoreWebView2 core = _wv.CoreWebView2;
         // 页面里的窗口打开（target=_blank）也在同一个客户端窗口里打开，不弹系统浏览器
         // 站外的 http/https 地址交给系统浏览器打开，其他协议（本机文件、程序等）不打开
-        core.NewWindowRequested += delegate(object s2, CoreWebView2NewWindowRequestedEventArgs a2) {
-          a2.Handled = true;
+        core.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs args) {
+          args.Handled = true;
           try {
             Uri u;
-            if (IsServerOrigin(a2.Uri)) core.Navigate(a2.Uri);
-            else if (Uri.TryCreate(a2.Uri, UriKind.Absolute, out u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
-              System.Diagnostics.Process.Start(a2.Uri);
+            if (IsServerOrigin(args.Uri)) core.Navigate(args.Uri);
+            else if (Uri.TryCreate(args.Uri, UriKind.Absolute, out u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
+              System.Diagnostics.Process.Start(args.Uri);
           } catch { }
         };
         // 本机视频处理只提供给素材库自己的页面
-        core.NavigationStarting += delegate(object s4, CoreWebView2NavigationStartingEventArgs a4) {
+        core.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs args) {
           if (Tool == null) return;
           try {
-            if (IsServerOrigin(a4.Uri)) core.AddHostObjectToScript("mediaTool", Tool);
+            if (IsServerOrigin(args.Uri)) core.AddHostObjectToScript("mediaTool", Tool);
             else core.RemoveHostObjectFromScript("mediaTool");
           } catch { }
         };
-        core.DocumentTitleChanged += delegate(object s3, object a3) { };
+        core.DocumentTitleChanged += delegate(object s, object args) { };
         // ① 把本机视频处理挂成 window.chrome.webview.hostObjects.mediaTool，页面上传前调用
         if (Tool != null) {
           try { core.AddHostObjectToScript("mediaTool", Tool); }
@@ -308,12 +308,12 @@ namespace VideoSplicerClient {
         string host = u.Host;
         CoreWebView2CookieManager mgr = _wv.CoreWebView2.CookieManager;
         // 登录票保存 300 天
-        CoreWebView2Cookie p = mgr.CreateCookie("zd_token", _cfg.Token, host, "/");
-        p.IsHttpOnly = true;
-        p.IsSecure = _cfg.Server.StartsWith("https", StringComparison.OrdinalIgnoreCase);
-        p.Expires = DateTime.Now.AddDays(300);
-        try { p.SameSite = CoreWebView2CookieSameSiteKind.Lax; } catch { }
-        mgr.AddOrUpdateCookie(p);
+        CoreWebView2Cookie cookie = mgr.CreateCookie("zd_token", _cfg.Token, host, "/");
+        cookie.IsHttpOnly = true;
+        cookie.IsSecure = _cfg.Server.StartsWith("https", StringComparison.OrdinalIgnoreCase);
+        cookie.Expires = DateTime.Now.AddDays(300);
+        try { cookie.SameSite = CoreWebView2CookieSameSiteKind.Lax; } catch { }
+        mgr.AddOrUpdateCookie(cookie);
       } catch (Exception ex) { Log("同步登录状态失败：" + ex.Message); }
     }
 

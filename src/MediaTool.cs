@@ -436,8 +436,8 @@ namespace VideoSplicerClient
                 long targetBits = (long)(TargetBytes * 8.0 * factor);
                 // Holds 64000 bits per second, the rate requested by -b:a 64k below, reserved out
                 // of the per-second budget.
-                int audioKbps = mi.HasAudio ? 64000 : 0;
-                int vBitsPerSec = (int)(targetBits / dur) - audioKbps;
+                int audioBitsPerSec = mi.HasAudio ? 64000 : 0;
+                int vBitsPerSec = (int)(targetBits / dur) - audioBitsPerSec;
                 // Long clips hit this floor. A 600 s clip would otherwise get 61740 − 64000, a
                 // negative rate, and at the floor the output can still end up above target.
                 if (vBitsPerSec < 120000) vBitsPerSec = 120000;
@@ -570,7 +570,7 @@ namespace VideoSplicerClient
                 using (Process p = Process.Start(psi))
                 {
                     StringBuilder err = new StringBuilder();
-                    p.ErrorDataReceived += delegate(object ws, DataReceivedEventArgs e)
+                    p.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e)
                     {
                         // The lock is needed because this handler runs on a pool thread while the
                         // calling thread reads the builder after exit.

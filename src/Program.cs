@@ -36,7 +36,7 @@ namespace VideoSplicerClient
                 // 升级接力：本机已装好新版时，改由新版程序接管启动，本进程直接退出
                 if (UpdateManager.RunAtStartup()) return;
                 ClientConfig cfg = ClientConfig.Load();
-                bool inCurrent = false;
+                bool loggedIn = false;
                 if (!string.IsNullOrEmpty(cfg.Token) && cfg.AutoLogin)
                 {
                     // Any exception during the heartbeat, such as an unreachable server, counts as
@@ -44,11 +44,11 @@ namespace VideoSplicerClient
                     try
                     {
                         Api probe = new Api(cfg.Server); probe.Token = cfg.Token;
-                        inCurrent = Api.Bool(probe.Call("heartbeat", new System.Collections.Generic.Dictionary<string, object>()), "ok", false);
+                        loggedIn = Api.Bool(probe.Call("heartbeat", new System.Collections.Generic.Dictionary<string, object>()), "ok", false);
                     }
-                    catch { inCurrent = false; }
+                    catch { loggedIn = false; }
                 }
-                if (!inCurrent)
+                if (!loggedIn)
                 {
                     // The rejected token is cleared before LoginForm receives the config;
                     // cancelling the dialog exits without opening the main window.

@@ -224,11 +224,11 @@ namespace VideoSplicerClient
             // The query string is dropped before hashing, so URLs that differ only in their query
             // share one cache entry.
             string full = (url ?? "").Split('?')[0];
-            string pathNoQuery = full;
+            string hashKey = full;
             // The tts.php endpoint is the exception: the whole URL, query included, is hashed,
             // because there the query is what tells one audio result from another. The extension
             // and readable name still come from the path without the query.
-            if (full.EndsWith("/tts.php", StringComparison.OrdinalIgnoreCase)) pathNoQuery = url ?? full;
+            if (full.EndsWith("/tts.php", StringComparison.OrdinalIgnoreCase)) hashKey = url ?? full;
             string ext = ExtOf(full);
             string baseName = "";
             try { baseName = Path.GetFileNameWithoutExtension(full); } catch { }
@@ -240,7 +240,7 @@ namespace VideoSplicerClient
             string hash;
             using (MD5 md5 = MD5.Create())
             {
-                byte[] bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(pathNoQuery));
+                byte[] bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(hashKey));
                 var sb = new StringBuilder();
                 // Only the first 8 bytes of the MD5, which is 16 hex characters, are kept. For
                 // example, a URL ending in /clip 01.mp4?x=1 becomes a file named with 16 hex
@@ -1552,28 +1552,28 @@ namespace VideoSplicerClient
             // bc gives alignment 1 (bottom left) at (x, 1861).
             if (abs != null)
             {
-                int verticalAbs = abs[0] >= 0 ? 0 : (pos[1] == 'c' ? 1 : (pos[1] == 'r' ? 2 : 0));
+                int horizontal = abs[0] >= 0 ? 0 : (pos[1] == 'c' ? 1 : (pos[1] == 'r' ? 2 : 0));
                 int vertical = abs[1] >= 0 ? 0 : (pos[0] == 'm' ? 1 : (pos[0] == 'b' ? 2 : 0));
-                int absX = abs[0] < 0 ? (verticalAbs == 2 ? w - margin : (verticalAbs == 1 ? (int)Math.Round(w / 2.0) : margin))
+                int absX = abs[0] < 0 ? (horizontal == 2 ? w - margin : (horizontal == 1 ? (int)Math.Round(w / 2.0) : margin))
                     + (int)Math.Round(dx * w / 100.0) : abs[0];
                 int absY = abs[1] < 0 ? (vertical == 2 ? h - margin : (vertical == 1 ? (int)Math.Round(h / 2.0) : margin))
                     + (int)Math.Round(dy * h / 100.0) : abs[1];
                 // ASS numbers alignments like a keypad: 7–9 top, 4–6 middle, 1–3 bottom, and the
                 // horizontal choice adds 0, 1 or 2.
-                int absAlign = (vertical == 2 ? 1 : (vertical == 1 ? 4 : 7)) + verticalAbs;
+                int absAlign = (vertical == 2 ? 1 : (vertical == 1 ? 4 : 7)) + horizontal;
                 return new[] { absAlign, absX, absY };
             }
             int ax = margin + (int)Math.Round(dx * w / 100.0);
             if (pos[1] == 'c') ax = (int)Math.Round(w / 2.0) + (int)Math.Round(dx * w / 100.0);
             else if (pos[1] == 'r') ax = w - margin + (int)Math.Round(dx * w / 100.0);
             int ay = margin + (int)Math.Round(dy * h / 100.0);
-            int vertical7;
-            if (pos[0] == 'm') { ay = (int)Math.Round(h / 2.0) + (int)Math.Round(dy * h / 100.0); vertical7 = 4; }
-            else if (pos[0] == 'b') { ay = h - margin + (int)Math.Round(dy * h / 100.0); vertical7 = 1; }
-            else vertical7 = 7;
+            int rowAlign;
+            if (pos[0] == 'm') { ay = (int)Math.Round(h / 2.0) + (int)Math.Round(dy * h / 100.0); rowAlign = 4; }
+            else if (pos[0] == 'b') { ay = h - margin + (int)Math.Round(dy * h / 100.0); rowAlign = 1; }
+            else rowAlign = 7;
             // The same keypad rule: 7, 4 or 1 for top, middle or bottom, plus 1 for centre or 2
             // for right.
-            int ali = vertical7; if (pos[1] == 'c') ali = vertical7 + 1; else if (pos[1] == 'r') ali = vertical7 + 2;
+            int ali = rowAlign; if (pos[1] == 'c') ali = rowAlign + 1; else if (pos[1] == 'r') ali = rowAlign + 2;
             return new[] { ali, ax, ay };
         }
         private static string AssEscape(string s)
@@ -2014,23 +2014,23 @@ namespace VideoSplicerClient
                     // centisecond in ASS time.
                     if (endT - startT < 0.008) continue;
                     int segMs = Math.Max(1, (int)Math.Round((endT - startT) * 1000.0));
-                    double[] fs0 = JoyjumpSample(fromP), fs1 = JoyjumpSample(toP);
+                    double[] fromSample = JoyjumpSample(fromP), toSample = JoyjumpSample(toP);
                     // The sampled offset is in em and negative means up; for example, −0.22 at
                     // size 60 puts the character 13 px above its rest position.
-                    int movedFrom = (int)Math.Round(gy[gi] - fs0[0] * fs);
-                    int movedTo = (int)Math.Round(gy[gi] - fs1[0] * fs);
+                    int movedFrom = (int)Math.Round(gy[gi] - fromSample[0] * fs);
+                    int movedTo = (int)Math.Round(gy[gi] - toSample[0] * fs);
                     // Opacity becomes ASS alpha, where &H00 is opaque; opacity 1 gives &H00 and
                     // opacity 0 gives &HFF.
-                    int fromA = Math.Max(0, Math.Min(255, (int)Math.Round((1.0 - fs0[2]) * 255.0)));
-                    int toA = Math.Max(0, Math.Min(255, (int)Math.Round((1.0 - fs1[2]) * 255.0)));
+                    int fromA = Math.Max(0, Math.Min(255, (int)Math.Round((1.0 - fromSample[2]) * 255.0)));
+                    int toA = Math.Max(0, Math.Min(255, (int)Math.Round((1.0 - toSample[2]) * 255.0)));
                     // Within each step, \move shifts the character vertically and \t interpolates
                     // height scale and alpha over the same milliseconds; the width stays at 100%.
                     string moveTags = "{" + tags + "\\an5\\move(" + gx[gi] + "," + movedFrom
                         + "," + gx[gi] + "," + movedTo + ",0," + segMs + ")\\fscx100\\fscy"
-                        + (fs0[1] * 100.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
+                        + (fromSample[1] * 100.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
                         + "\\alpha&H" + fromA.ToString("X2")
                         + "&\\t(0," + segMs + ",\\fscy"
-                        + (fs1[1] * 100.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
+                        + (toSample[1] * 100.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
                         + "\\alpha&H" + toA.ToString("X2") + "&)}";
                     // In box mode characters go on layer 1, so they sit above the background
                     // rectangle, which is on layer 0.
@@ -2144,21 +2144,21 @@ namespace VideoSplicerClient
                 // parts of the entrances.
                 int msStart = (int)Math.Round(animDur * 1000);
                 int msPop = (int)Math.Round(animDur * 600);
-                string outlineTags;
+                string eventTags;
                 string layer = (outline == "box") ? "1" : "0";
 
                 // Tags shared by every animation: family, size, colour, spacing and outline style,
                 // followed by position and the animation tags.
-                string rot = @"\fn" + family + @"\fs" + fsFinal.ToString() + @"\1c" + AssColor(colorHex, 0)
+                string styleTags = @"\fn" + family + @"\fs" + fsFinal.ToString() + @"\1c" + AssColor(colorHex, 0)
                     + (spacingPx != 0 ? @"\fsp" + spacingPx.ToString(System.Globalization.CultureInfo.InvariantCulture) : "");
                 if (outline == "border" && TextOutlineWidth(t, w) > 0)
-                    rot = rot + @"\bord" + TextOutlineWidth(t, w)
+                    styleTags = styleTags + @"\bord" + TextOutlineWidth(t, w)
                         + @"\3c" + AssColor(SafeTextColor(t.OutlineColor, "#000000"), 0)
                         + @"\3a&H00&\shad0";
-                else if (outline == "border") rot = rot + @"\bord0\shad0";
+                else if (outline == "border") styleTags = styleTags + @"\bord0\shad0";
                 else if (outline == "shadow")
-                    rot = rot + @"\bord0\shad" + Math.Max(2, (int)Math.Round(fsFinal / 12.0)) + @"\4a&H66000000";
-                else rot = rot + @"\bord0\shad0";
+                    styleTags = styleTags + @"\bord0\shad" + Math.Max(2, (int)Math.Round(fsFinal / 12.0)) + @"\4a&H66000000";
+                else styleTags = styleTags + @"\bord0\shad0";
                 string posTags = @"\an" + pos[0] + @"\pos(" + pos[1] + "," + pos[2] + ")";
 
                 switch (t.Anim)
@@ -2173,28 +2173,28 @@ namespace VideoSplicerClient
                     // right.
                     case "wipe":
                         // 水平擦除：clip 从左缘扩到右缘。
-                        outlineTags = "{" + rot + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        eventTags = "{" + styleTags + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
                             @"\clip({0},{1},{2},{3})\t(0,{4},\clip({5},{1},{6},{3}))",
                             cx, cy, cx + 2, cb, msStart, cx, cr) + "}";
                         break;
                     case "wipeup":
                         // wipeup starts as a 2 px strip at the bottom edge and grows upward to the
                         // full area, revealing the text from below.
-                        outlineTags = "{" + rot + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        eventTags = "{" + styleTags + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
                             @"\clip({0},{1},{2},{3})\t(0,{4},\clip({0},{5},{2},{3}))",
                             cx, cb - 2, cr, cb, msStart, cy) + "}";
                         break;
                     case "zoomin":
                         // zoomin starts at 12% scale and invisible, grows to 108% over 60% of the
                         // time, settles at 100% by the end and fades in over the first 60%.
-                        outlineTags = "{" + rot + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        eventTags = "{" + styleTags + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
                             @"\fscx12\fscy12\alpha&HFF&\t(0,{0},\fscx108\fscy108)\t({1},{2},\fscx100\fscy100)\t(0,{3},\alpha&H00&)",
                             msPop, msPop, msStart, msPop) + "}";
                         break;
                     case "rotate":
                         // rotate turns from −140° to upright over the whole animation time and
                         // fades in over its first 60%.
-                        outlineTags = "{" + rot + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        eventTags = "{" + styleTags + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
                             @"\frz-140\alpha&HFF&\t(0,{0},\frz0)\t(0,{1},\alpha&H00&)",
                             msStart, msPop) + "}";
                         break;
@@ -2202,11 +2202,11 @@ namespace VideoSplicerClient
                     // opaque over time, then the sharp text fades in through the main event.
                     case "glow":
                         // 先铺一层模糊发光底
-                        events.Add("Dialogue: 1,0:00:00.00," + endTime + ",Def,,0,0,0,,{" + rot + posTags
+                        events.Add("Dialogue: 1,0:00:00.00," + endTime + ",Def,,0,0,0,,{" + styleTags + posTags
                             + string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                 @"\blur10\alpha&H70&\t(0,{0},\alpha&H3C&)", msStart)
                             + "}" + text);
-                        outlineTags = "{" + rot + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        eventTags = "{" + styleTags + posTags + string.Format(System.Globalization.CultureInfo.InvariantCulture,
                             @"\alpha&HFF&\t(0,{0},\alpha&H00&)", msStart) + "}";
                         break;
                     // ktype uses karaoke \kf so each character is revealed by a sweep in sequence.
@@ -2233,7 +2233,7 @@ namespace VideoSplicerClient
                         // The joined text is replaced by the karaoke-tagged characters; the line
                         // breaks between lines are not kept in this string.
                         text = sb.ToString();
-                        outlineTags = "{" + rot + posTags + "}";
+                        eventTags = "{" + styleTags + posTags + "}";
                         break;
                     }
                     default:
@@ -2242,35 +2242,35 @@ namespace VideoSplicerClient
                 // One event per item, on layer 1 in box mode and layer 0 otherwise, lasting until
                 // the end time.
                 events.Add("Dialogue: " + layer + ",0:00:00.00," + endTime + ",Def,,0,0,0,,"
-                    + outlineTags + text);
+                    + eventTags + text);
             }
             if (events.Count == 0) return "";
 
-            var sb2 = new System.Text.StringBuilder();
-            sb2.Append("[Script Info]\n");
-            sb2.Append("; Generated by VideoSplicerClient\n");
-            sb2.Append("ScriptType: v4.00+\n");
+            var script = new System.Text.StringBuilder();
+            script.Append("[Script Info]\n");
+            script.Append("; Generated by VideoSplicerClient\n");
+            script.Append("ScriptType: v4.00+\n");
             // PlayRes matches the canvas, so every \pos coordinate and size in the events is in
             // output pixels.
-            sb2.Append("PlayResX: ").Append(w).Append("\n");
-            sb2.Append("PlayResY: ").Append(h).Append("\n");
-            sb2.Append("WrapStyle: 2\n");          // 不自动换行（多行靠 \N）
+            script.Append("PlayResX: ").Append(w).Append("\n");
+            script.Append("PlayResY: ").Append(h).Append("\n");
+            script.Append("WrapStyle: 2\n");          // 不自动换行（多行靠 \N）
             // Border and shadow sizes scale with the video size rather than a default script
             // resolution.
-            sb2.Append("ScaledBorderAndShadow: yes\n");
-            sb2.Append("\n[V4+ Styles]\n");
-            sb2.Append("Format: Name, Fontname, Fontsize, PrimaryColour, SecondaryColour, OutlineColour, BackColour, Bold, Italic, Underline, StrikeOut, ScaleX, ScaleY, Spacing, Angle, BorderStyle, Outline, Shadow, Alignment, MarginL, MarginR, MarginV, Encoding\n");
+            script.Append("ScaledBorderAndShadow: yes\n");
+            script.Append("\n[V4+ Styles]\n");
+            script.Append("Format: Name, Fontname, Fontsize, PrimaryColour, SecondaryColour, OutlineColour, BackColour, Bold, Italic, Underline, StrikeOut, ScaleX, ScaleY, Spacing, Angle, BorderStyle, Outline, Shadow, Alignment, MarginL, MarginR, MarginV, Encoding\n");
             // The Def style is only a base: every event overrides font, size, colour and alignment
             // with inline tags.
-            sb2.Append("Style: Def,sans-serif,60,&H00FFFFFF,&HFFFFFFFF,&H1A000000,&H66000000,0,0,0,0,100,100,0,0,1,3,0,5,10,10,10,1\n");
-            sb2.Append("\n[Events]\n");
-            sb2.Append("Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text\n");
-            sb2.Append(string.Join("\n", events.ToArray())).Append("\n");
+            script.Append("Style: Def,sans-serif,60,&H00FFFFFF,&HFFFFFFFF,&H1A000000,&H66000000,0,0,0,0,100,100,0,0,1,3,0,5,10,10,10,1\n");
+            script.Append("\n[Events]\n");
+            script.Append("Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text\n");
+            script.Append(string.Join("\n", events.ToArray())).Append("\n");
 
             // Written as UTF-8 without a byte-order mark so the script starts directly with its
             // section header.
             string assPath = Path.Combine(dir, prefix + ".ass");
-            try { File.WriteAllText(assPath, sb2.ToString(), new System.Text.UTF8Encoding(false)); }
+            try { File.WriteAllText(assPath, script.ToString(), new System.Text.UTF8Encoding(false)); }
             catch { return ""; }
             return assPath;
         }
@@ -2494,13 +2494,13 @@ namespace VideoSplicerClient
                                 string previousAnim = anim;
                                 // Parallel lists: line index, character, and column in em, with
                                 // spacing already included.
-                                var chars = new List<int>(); var glyphs = new List<char>(); var cols = new List<double>();
+                                var charLines = new List<int>(); var glyphs = new List<char>(); var cols = new List<double>();
                                 for (int ri = 0; ri < lines.Count; ri++)
                                 {
                                     double col = 0;
                                     foreach (char ch in lines[ri])
                                     {
-                                        chars.Add(ri); glyphs.Add(ch); cols.Add(col);
+                                        charLines.Add(ri); glyphs.Add(ch); cols.Add(col);
                                         col += (ch < 128 ? 0.55 : 1.0) + spacingPx / (double)Math.Max(1, fsFinal);
                                     }
                                 }
@@ -2538,7 +2538,7 @@ namespace VideoSplicerClient
                                         // column times the font size, and its line times 1.35 em.
                                         int cx = block[0] + (int)Math.Round(cols[ci] * fsFinal);
                                         string cxs = cx.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                                        int cy = block[1] + (int)Math.Round(chars[ci] * fsFinal * 1.35);
+                                        int cy = block[1] + (int)Math.Round(charLines[ci] * fsFinal * 1.35);
                                         string alphaE, yE;
                                         string cEnable = "";
                                         if (charFade)
@@ -2701,7 +2701,7 @@ namespace VideoSplicerClient
                         // 自定义字距：先画一个包住整块文字的背景，再逐字按累积列位置定位。
                         AddTextBoxBackground(chains, ff, tmpText, fsFinal, xRef, yRef, t, w,
                             dir, prefix, segIdx, spacingPx, enableExpr);
-                        int ci2 = 0;
+                        int charIdx = 0;
                         for (int lineIdx = 0; lineIdx < lines.Count; lineIdx++)
                         {
                             double scol = 0;
@@ -2710,7 +2710,7 @@ namespace VideoSplicerClient
                                 double cw = sch < 128 ? 0.55 : 1.0;
                                 if (sch != ' ')
                                 {
-                                    string ctf = Path.Combine(dir, prefix + "_t" + segIdx + "_s" + ci2 + ".txt");
+                                    string ctf = Path.Combine(dir, prefix + "_t" + segIdx + "_s" + charIdx + ".txt");
                                     File.WriteAllText(ctf, sch.ToString().Replace("%", "\\%"),
                                         new System.Text.UTF8Encoding(false));
                                     string ctn = ctf.Replace("\\", "/").Replace(":", "\\:");
@@ -2724,7 +2724,7 @@ namespace VideoSplicerClient
                                         TextBoxPadding(t, w), false, enableExpr));
                                 }
                                 scol += cw * fsFinal + spacingPx;
-                                ci2++;
+                                charIdx++;
                             }
                         }
                     }
@@ -3056,8 +3056,8 @@ namespace VideoSplicerClient
                 // Style names Global0, Global1 and so on count only texts that are rendered, so
                 // every event names an existing style.
                 string styleName = "Global" + rendered.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                int canvasFs = Math.Max(12, Math.Min(400, t.Size));
-                int fs = Math.Max(12, (int)Math.Round((double)canvasFs * w / 1080.0));
+                int baseFs = Math.Max(12, Math.Min(400, t.Size));
+                int fs = Math.Max(12, (int)Math.Round((double)baseFs * w / 1080.0));
                 int spacingPx = TextSpacingPx(t, w);
                 string color = SafeTextColor(t.Color, "#FFFFFF");
                 string outline = t.Outline ?? "border";
@@ -3091,7 +3091,7 @@ namespace VideoSplicerClient
                 // The safe width is computed before fitting; after fitting, the event's \fs
                 // carries the fitted size and overrides the size stored in the style.
                 int safeWidth = TextSafeWidth(w, fs, abs, t);
-                var lines = WrapLines(t.Content, canvasFs, w);
+                var lines = WrapLines(t.Content, baseFs, w);
                 FitTextToWidth(lines, ref fs, ref spacingPx, safeWidth);
                 // With a box, an absolute position means the box's corner, so the text point moves
                 // inward by the padding.
