@@ -148,7 +148,7 @@ namespace VideoSplicerClient
         {
             p["machine_name"] = cfg.MachineName;
             p["machine_code"] = cfg.MachineCode;
-            p["version"] = "1.2.11";
+            p["version"] = UpdateManager.CurrentVersion;
             p["output_root"] = cfg.OutputRoot;
             // Free space is measured on the root drive of OutputRoot; an invalid path or
             // unavailable drive reports 0.

@@ -157,7 +157,6 @@ namespace VideoSplicerClient {
 
       _tipLbl = new Label();
       _tipLbl.Dock = DockStyle.Fill;
-      _tipLbl.Text = "";
       _tipLbl.AutoSize = false;
       _tipLbl.TextAlign = ContentAlignment.MiddleCenter;
       _tipLbl.ForeColor = Color.DimGray;
@@ -253,7 +252,7 @@ namespace VideoSplicerClient {
         try {
           string mc = (_cfg != null && IsMachineCode(_cfg.MachineCode)) ? _cfg.MachineCode : "";
           core.AddScriptToExecuteOnDocumentCreatedAsync(
-            "window.__zdClientMachineCode = '" + mc + "';\n" + MaterialWeb.UploadHookScript);
+            "window.__zdClientMachineCode = '" + mc + "';\n" + UploadHookScript);
         } catch (Exception exHk) { Log("本机任务标识或上传校验脚本注入失败：" + exHk.Message); }
       } catch { }
       InjectCookie();

@@ -441,7 +441,7 @@ namespace VideoSplicerClient
                 {
                     Report(1, "准备背景图");
                     bgImage = EnsureLocal(job.BgImageUrl, "img", "背景图");
-                    if (bgImage == "") { Log("背景图下载失败，本次改用纯黑底：" + job.BgImageUrl); bgImage = ""; }
+                    if (bgImage == "") { Log("背景图下载失败，本次改用纯黑底：" + job.BgImageUrl); }
                     else
                     {
                         // 竖版背景图而目标是横屏时，目标尺寸改为竖屏
@@ -455,7 +455,7 @@ namespace VideoSplicerClient
                             {
                                 if (im.Height > im.Width && TargetH < TargetW)
                                 {
-                                    int a = TargetW; int b = TargetH; TargetW = b; TargetH = a;
+                                    int a = TargetW; TargetW = TargetH; TargetH = a;
                                     Log(string.Format("目标尺寸按背景图改为竖屏 {0}×{1}", TargetW, TargetH));
                                 }
                             }
@@ -686,7 +686,6 @@ namespace VideoSplicerClient
                 { res.Message = "成品文件异常"; Cleanup(work); return res; }
 
                 // 封面：生成封面帧，并以 attached_pic 内嵌到 MP4。
-                string posterLocal = "";
                 bool hasCover = false;
                 // The poster is rendered from the downloaded image plus the cover texts, then
                 // embedded as an attached picture; failure in either step aborts the job.
@@ -696,10 +695,9 @@ namespace VideoSplicerClient
                     string poster = Path.Combine(work, "poster.jpg");
                     if (!CreateCoverImage(coverImage, poster, work, job.CoverTexts))
                     { res.Message = "封面图片生成失败"; Cleanup(work); return res; }
-                    posterLocal = poster;
                     string covered = Path.Combine(work, "covered.mp4");
                     Report(91, "将封面写入 MP4");
-                    if (!EmbedCoverImage(final, posterLocal, covered))
+                    if (!EmbedCoverImage(final, poster, covered))
                     {
                         // ffmpeg errors span many lines; they are flattened and cut to 160
                         // characters so the message fits in one status line.
@@ -1086,8 +1084,7 @@ namespace VideoSplicerClient
             if (string.IsNullOrEmpty(text)) return new List<string>();
             // 只按显式换行切分，不按像素宽度自动换行。
             text = text.Replace("\r\n", "\n").Replace("\r", "\n");
-            var lines = new List<string>(text.Split('\n'));
-            return lines;
+            return new List<string>(text.Split('\n'));
         }
 
         /// <summary>
@@ -1400,7 +1397,6 @@ namespace VideoSplicerClient
                 "box", "#000000", 0, bgColor, TextBoxPadding(t, w), true, enable));
         }
 
-        private static readonly object _lock = new object();
         private static bool _cacheTrimmed = false;
         private static bool _staleCleaned = false;
         /// <summary>
