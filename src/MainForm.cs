@@ -327,8 +327,8 @@ namespace VideoSplicerClient
                 item.Spacing = Api.Int(row, "spacing", 0);
                 // -1 marks a missing or unparsable coordinate: an empty x gives -1, while "0.25"
                 // stays 0.25.
-                double px; item.X = double.TryParse(Api.Str(row, "x", ""), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out px) ? px : -1;
-                double py; item.Y = double.TryParse(Api.Str(row, "y", ""), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out py) ? py : -1;
+                double px; item.X = double.TryParse(Api.Str(row, "x", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out px) ? px : -1;
+                double py; item.Y = double.TryParse(Api.Str(row, "y", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out py) ? py : -1;
                 item.Enabled = Api.Int(row, "enabled", 1);
                 output.Add(item);
             }
@@ -431,7 +431,7 @@ namespace VideoSplicerClient
             string trType = tr == null ? "none" : Api.Str(tr, "type", "none");
             double trDur = 0.5;
             // If parsing fails, TryParse leaves trDur at 0, not at the 0.5 default.
-            if (tr != null) { double.TryParse(Api.Str(tr, "duration_sec", "0.5"), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out trDur); }
+            if (tr != null) { double.TryParse(Api.Str(tr, "duration_sec", "0.5"), NumberStyles.Float, CultureInfo.InvariantCulture, out trDur); }
 
             ArrayList items = Api.Arr(task, "items");
             Log(string.Format("领到任务 #{0}《{1}》，共 {2} 支成片", taskId, workTitle, items.Count));
@@ -503,7 +503,7 @@ namespace VideoSplicerClient
                     // The server volume is a percentage, scaled to a factor and clamped to 0–3.0.
                     // For example, "150" gives 1.5 and "500" gives 3.0, while an unparsable value
                     // gives 1.0.
-                    job.TtsVolume = double.TryParse(Api.Str(tts, "volume", "100"), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out ttsVol) ? Math.Max(0, Math.Min(3.0, ttsVol / 100.0)) : 1.0;
+                    job.TtsVolume = double.TryParse(Api.Str(tts, "volume", "100"), NumberStyles.Float, CultureInfo.InvariantCulture, out ttsVol) ? Math.Max(0, Math.Min(3.0, ttsVol / 100.0)) : 1.0;
                     // Settings are written into the job's existing TtsSubtitle object; without a
                     // sub block its initial values stay.
                     TtsSubtitleStyle st = job.TtsSubtitle;

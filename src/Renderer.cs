@@ -576,7 +576,7 @@ namespace VideoSplicerClient
                     var sb = new StringBuilder();
                     foreach (string c in cleaned)
                         sb.AppendLine("file '" + c.Replace("\\", "/").Replace("'", "'\\''") + "'");
-                    File.WriteAllText(listFile, sb.ToString(), new System.Text.UTF8Encoding(false));
+                    File.WriteAllText(listFile, sb.ToString(), new UTF8Encoding(false));
                     // Stream copy is enough here because TranscodeClip gave every clip the same
                     // codec, size, frame rate and audio layout.
                     if (!Concat(listFile, merged)) { res.Message = "片段拼接失败"; Cleanup(work); return res; }
@@ -1051,7 +1051,7 @@ namespace VideoSplicerClient
             {
                 // Enables TLS 1.2 on ServicePointManager, a process-wide setting, while keeping
                 // any protocols already enabled.
-                try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch { }
+                try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 // Unlike Download, this request keeps the default proxy, sends no login cookie, is
                 // not registered for cancellation and is tried only once.
@@ -1298,7 +1298,7 @@ namespace VideoSplicerClient
             // the caller (forward slashes, colons as \:). The text is read from a file, so quotes,
             // commas and colons in user text never reach the filter parser; callers only write % as
             // \% in that file.
-            var result = new System.Text.StringBuilder();
+            var result = new StringBuilder();
             result.Append("drawtext=fontfile='").Append(ff).Append("'");
             result.Append(":textfile='").Append(tf).Append("'");
             result.Append(":fontsize=").Append(fs);
@@ -1386,7 +1386,7 @@ namespace VideoSplicerClient
             // font colour equals the box colour, so the glyphs vanish into the box and only the
             // box shows beneath the pieces drawn afterwards.
             string bgtf = Path.Combine(dir, prefix + "_box" + index + ".txt");
-            File.WriteAllText(bgtf, (text ?? "").Replace("%", "\\%"), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(bgtf, (text ?? "").Replace("%", "\\%"), new UTF8Encoding(false));
             // The same filter-path escaping as FilterPath: slashes forward and colons as \:, so a
             // drive letter does not end the option.
             string bgTfNorm = bgtf.Replace("\\", "/").Replace(":", "\\:");
@@ -1581,12 +1581,12 @@ namespace VideoSplicerClient
         }
 
         // 文字模板清单：从 TplUrl 拉取（JSON，data 数组），只拉一次。
-        private System.Collections.Generic.Dictionary<string, TplStyle> TplData()
+        private Dictionary<string, TplStyle> TplData()
         {
             // The first call fetches and parses the list; later calls return the cached result,
             // even if that result is empty because the fetch failed.
             if (_tplTried) return _tplCache;
-            _tplTried = true; _tplCache = new System.Collections.Generic.Dictionary<string, TplStyle>();
+            _tplTried = true; _tplCache = new Dictionary<string, TplStyle>();
             if (string.IsNullOrEmpty(TplUrl)) return _tplCache;
             try
             {
@@ -1595,25 +1595,25 @@ namespace VideoSplicerClient
                 var wr = (HttpWebRequest)WebRequest.Create(TplUrl);
                 wr.Timeout = 15000; wr.ReadWriteTimeout = 15000;
                 using (var resp = (HttpWebResponse)wr.GetResponse())
-                using (var sr = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {
                     // Each entry has id and name, a fill, and layers that each have an offset, a
                     // fill and an optional stroke. Api turns the JSON into dictionaries and lists.
                     var data = Api.Parse(sr.ReadToEnd());
                     foreach (var it in Api.Arr(data, "data"))
                     {
-                        var p = it as System.Collections.Generic.Dictionary<string, object>; if (p == null) continue;
+                        var p = it as Dictionary<string, object>; if (p == null) continue;
                         var s = new TplStyle();
                         s.Id = Api.Str(p, "id", ""); s.Name = Api.Str(p, "name", "");
-                        s.Fill = ParseTplFill(p["fill"] as System.Collections.Generic.Dictionary<string, object>);
+                        s.Fill = ParseTplFill(p["fill"] as Dictionary<string, object>);
                         foreach (var lv in Api.Arr(p, "layers"))
                         {
-                            var ld = lv as System.Collections.Generic.Dictionary<string, object>; if (ld == null) continue;
+                            var ld = lv as Dictionary<string, object>; if (ld == null) continue;
                             var ly = new TplLayer();
                             ly.Dx = TplNum(ld, "dx"); ly.Dy = TplNum(ld, "dy");
-                            ly.Fill = ParseTplFill(ld["fill"] as System.Collections.Generic.Dictionary<string, object>);
+                            ly.Fill = ParseTplFill(ld["fill"] as Dictionary<string, object>);
                             var st = Api.Obj(ld, "stroke");
-                            if (st != null) { ly.Stroke = new TplStroke(); ly.Stroke.Fill = ParseTplFill(st["fill"] as System.Collections.Generic.Dictionary<string, object>); ly.Stroke.Width = TplNum(st, "width"); }
+                            if (st != null) { ly.Stroke = new TplStroke(); ly.Stroke.Fill = ParseTplFill(st["fill"] as Dictionary<string, object>); ly.Stroke.Width = TplNum(st, "width"); }
                             s.Layers.Add(ly);
                         }
                         // Entries are keyed by id, so a later entry with the same id replaces an
@@ -1628,21 +1628,21 @@ namespace VideoSplicerClient
             catch (Exception e) { Log("文字模板清单加载失败（模板文字将跳过）：" + e.Message); }
             return _tplCache;
         }
-        private static double TplNum(System.Collections.Generic.Dictionary<string, object> d, string key)
+        private static double TplNum(Dictionary<string, object> d, string key)
         {
             // A missing, null or non-numeric value counts as 0, so a layer without offsets sits
             // exactly on the text.
             if (d == null || !d.ContainsKey(key) || d[key] == null) return 0;
             try { return Convert.ToDouble(d[key], System.Globalization.CultureInfo.InvariantCulture); } catch { return 0; }
         }
-        private static TplFill ParseTplFill(System.Collections.Generic.Dictionary<string, object> d)
+        private static TplFill ParseTplFill(Dictionary<string, object> d)
         {
             // A null fill stays a solid white fill, and missing fields fall back to solid type and
             // white colour.
             var f = new TplFill(); if (d == null) return f;
             f.Type = Api.Str(d, "type", "solid"); f.Color = Api.Str(d, "color", "#FFFFFF"); f.Approx = Api.Str(d, "approx", "");
-            var cols = Api.Arr(d, "colors"); var cl = new System.Collections.Generic.List<string>(); foreach (object c in cols) cl.Add(Convert.ToString(c)); f.Colors = cl.ToArray();
-            var pcs = Api.Arr(d, "percents"); var pl = new System.Collections.Generic.List<double>(); foreach (object p in pcs) { try { pl.Add(Convert.ToDouble(p, System.Globalization.CultureInfo.InvariantCulture)); } catch { } } f.Percents = pl.ToArray();
+            var cols = Api.Arr(d, "colors"); var cl = new List<string>(); foreach (object c in cols) cl.Add(Convert.ToString(c)); f.Colors = cl.ToArray();
+            var pcs = Api.Arr(d, "percents"); var pl = new List<double>(); foreach (object p in pcs) { try { pl.Add(Convert.ToDouble(p, System.Globalization.CultureInfo.InvariantCulture)); } catch { } } f.Percents = pl.ToArray();
             return f;
         }
         private static string TplFillHex(TplFill f)
@@ -1716,12 +1716,12 @@ namespace VideoSplicerClient
         /// 按文字模板转成 ASS 渲染事件（多层字 + 描边 + 渐变/贴图填色）。
         /// 渐变填充用“横向条带 \clip”分层叠画近似；贴图填色取近似色。
         /// </summary>
-        private bool TplTextEvents(TextItem t, int w, int h, System.Collections.Generic.List<string> events,
+        private bool TplTextEvents(TextItem t, int w, int h, List<string> events,
             bool globalTiming = false)
         {
             // Returns false only when the template id is not in the list. A missing font still
             // returns true after logging, so that text is simply not drawn.
-            System.Collections.Generic.Dictionary<string, TplStyle> tpl = TplData();
+            Dictionary<string, TplStyle> tpl = TplData();
             if (tpl == null || !tpl.ContainsKey(t.Tpl)) return false;
             TplStyle sty = tpl[t.Tpl];
             string fontfilePre = this.FontFile(t.Font);
@@ -1738,7 +1738,7 @@ namespace VideoSplicerClient
             string endPre = AssEndTime(t, globalTiming);
             int[] absPre = TextAbsXY(t, w, h);
             int safePre = TextSafeWidth(w, fsFinal, absPre, t);
-            System.Collections.Generic.List<string> linesFit = WrapLines(t.Content, fs, w);
+            List<string> linesFit = WrapLines(t.Content, fs, w);
             // Fitting may shrink the font and spacing, and every later step, including layer
             // offsets and stroke widths, uses the fitted size.
             FitTextToWidth(linesFit, ref fsFinal, ref spPre, safePre);
@@ -1935,8 +1935,8 @@ namespace VideoSplicerClient
         /// 快乐跳动：拆分为逐字 ASS 事件；每字按采样帧分段 \move，并以逐字宽度/间距横向排布。
         /// </summary>
         private void JoyjumpTextEvents(TextItem t, int w, int h, int fs, double dur, string family, string color,
-            string outline, System.Collections.Generic.List<string> lines,
-            System.Collections.Generic.List<string> events, bool globalTiming = false)
+            string outline, List<string> lines,
+            List<string> events, bool globalTiming = false)
         {
             // Emits the joyjump animation as separate events per character, since each character
             // needs its own timing, vertical move, scale and opacity.
@@ -2087,7 +2087,7 @@ namespace VideoSplicerClient
 
                 int[] absAss = TextAbsXY(t, w, h);
                 int safeAss = TextSafeWidth(w, fsFinal, absAss, t);
-                System.Collections.Generic.List<string> lines = WrapLines(t.Content, fs, w);
+                List<string> lines = WrapLines(t.Content, fs, w);
                 // Fitting may shrink the font and spacing, and everything after this, including
                 // clip sizes and box sizes, uses the fitted values.
                 FitTextToWidth(lines, ref fsFinal, ref spacingPx, safeAss);
@@ -2209,7 +2209,7 @@ namespace VideoSplicerClient
                     case "ktype":
                     {
                         // 逐字 \kf 揭示：每个字的时长按字宽占比分配。
-                        var charList = new System.Collections.Generic.List<char>();
+                        var charList = new List<char>();
                         foreach (string ln in lines)
                             foreach (char ch in ln) charList.Add(ch);
                         double totalW = 0;
@@ -2219,7 +2219,7 @@ namespace VideoSplicerClient
                         // least 1. For example, AB中 with 1 s: 2.1 em over 100 cs gives 26, 26 and
                         // 48.
                         int totalCs = (int)Math.Round(animDur * 100.0);
-                        var sb = new System.Text.StringBuilder();
+                        var sb = new StringBuilder();
                         foreach (char ch in charList)
                         {
                             int cs = Math.Max(1, (int)Math.Round((ch < 128 ? 0.55 : 1.0) / totalW * totalCs));
@@ -2242,7 +2242,7 @@ namespace VideoSplicerClient
             }
             if (events.Count == 0) return "";
 
-            var script = new System.Text.StringBuilder();
+            var script = new StringBuilder();
             script.Append("[Script Info]\n");
             script.Append("; Generated by VideoSplicerClient\n");
             script.Append("ScriptType: v4.00+\n");
@@ -2266,7 +2266,7 @@ namespace VideoSplicerClient
             // Written as UTF-8 without a byte-order mark so the script starts directly with its
             // section header.
             string assPath = Path.Combine(dir, prefix + ".ass");
-            try { File.WriteAllText(assPath, script.ToString(), new System.Text.UTF8Encoding(false)); }
+            try { File.WriteAllText(assPath, script.ToString(), new UTF8Encoding(false)); }
             catch { return ""; }
             return assPath;
         }
@@ -2529,7 +2529,7 @@ namespace VideoSplicerClient
                                         if (ch == ' ') continue;                          // 空格不画
                                         string cs = (ci * delay).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                                         string ctf = Path.Combine(dir, prefix + "_c" + segIdx + "_" + ci + ".txt");
-                                        File.WriteAllText(ctf, ch.ToString().Replace("%", "\\%"), new System.Text.UTF8Encoding(false));
+                                        File.WriteAllText(ctf, ch.ToString().Replace("%", "\\%"), new UTF8Encoding(false));
                                         // A character's position is the block corner plus its
                                         // column times the font size, and its line times 1.35 em.
                                         int cx = block[0] + (int)Math.Round(cols[ci] * fsFinal);
@@ -2606,7 +2606,7 @@ namespace VideoSplicerClient
                                     if (lineText.Length == 0) continue;
                                     string cs = (i * per).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                                     string ctf = Path.Combine(dir, prefix + "_l" + segIdx + "_" + i + ".txt");
-                                    File.WriteAllText(ctf, lineText.Replace("%", "\\%"), new System.Text.UTF8Encoding(false));
+                                    File.WriteAllText(ctf, lineText.Replace("%", "\\%"), new UTF8Encoding(false));
                                     string alphaL = string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                         @"min((t-{0})/{1:0.00},1)", cs, lDur);
                                     int yL0 = block[1] + (int)Math.Round(i * fsFinal * 1.35);
@@ -2639,7 +2639,7 @@ namespace VideoSplicerClient
                                             {
                                                 string lch = Path.Combine(dir, prefix + "_l" + segIdx + "_" + i + "_s" + cIdx + ".txt");
                                                 File.WriteAllText(lch, ch.ToString().Replace("%", "\\%"),
-                                                    new System.Text.UTF8Encoding(false));
+                                                    new UTF8Encoding(false));
                                                 string lchn = lch.Replace("\\", "/").Replace(":", "\\:");
                                                 chains.Add(DrawtextFragment(ff, lchn, fsFinal, colorHex,
                                                     alphaL,
@@ -2664,7 +2664,7 @@ namespace VideoSplicerClient
                             break;
                     }
 
-                    var sbAll = new System.Text.StringBuilder();
+                    var sbAll = new StringBuilder();
                     for (int li = 0; li < lines.Count; li++)
                     {
                         if (li > 0) sbAll.Append('\n');
@@ -2674,7 +2674,7 @@ namespace VideoSplicerClient
                     }
                     string tmpText = sbAll.ToString();
                     string tf = Path.Combine(dir, prefix + "_t" + segIdx + ".txt");
-                    File.WriteAllText(tf, tmpText, new System.Text.UTF8Encoding(false));
+                    File.WriteAllText(tf, tmpText, new UTF8Encoding(false));
                     // The index is increased after the file is named, so the per-character files
                     // below share the next index.
                     segIdx++;
@@ -2708,7 +2708,7 @@ namespace VideoSplicerClient
                                 {
                                     string ctf = Path.Combine(dir, prefix + "_t" + segIdx + "_s" + charIdx + ".txt");
                                     File.WriteAllText(ctf, sch.ToString().Replace("%", "\\%"),
-                                        new System.Text.UTF8Encoding(false));
+                                        new UTF8Encoding(false));
                                     string ctn = ctf.Replace("\\", "/").Replace(":", "\\:");
                                     chains.Add(DrawtextFragment(ff, ctn, fsFinal, colorHex,
                                         alphaExpr, xRef + "+" + ((int)Math.Round(scol)).ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -2853,7 +2853,7 @@ namespace VideoSplicerClient
         }
 
         private bool CreateCoverImage(string image, string dst, string dir,
-            System.Collections.Generic.List<TextItem> texts)
+            List<TextItem> texts)
         {
             // The still image is looped at the target frame rate, scaled to cover and cropped,
             // then the cover texts are drawn. The first 2 seconds are trimmed and one frame is
@@ -2888,7 +2888,7 @@ namespace VideoSplicerClient
         }
 
         public bool RenderCoverFromImage(string image, string dst,
-            System.Collections.Generic.List<TextItem> texts)
+            List<TextItem> texts)
         {
             // Public entry for drawing cover texts over an image. Its own temp folder is always
             // removed in finally, and success requires an output of more than 1 KB.
@@ -2899,7 +2899,7 @@ namespace VideoSplicerClient
             {
                 Directory.CreateDirectory(work);
                 return CreateCoverImage(image, dst, work,
-                    texts ?? new System.Collections.Generic.List<TextItem>())
+                    texts ?? new List<TextItem>())
                     && File.Exists(dst) && new FileInfo(dst).Length > 1024;
             }
             catch (Exception e) { LastError = e.Message; return false; }
@@ -2938,7 +2938,7 @@ namespace VideoSplicerClient
         }
 
         public bool RenderCoverFromVideo(string videoUrl, double seconds, string dst,
-            System.Collections.Generic.List<TextItem> texts)
+            List<TextItem> texts)
         {
             // Downloads the video, grabs one frame at the given time, then draws the cover texts
             // on it with the same layout as CreateCoverImage. The temp folder is removed in
@@ -2958,7 +2958,7 @@ namespace VideoSplicerClient
                 if (!Exec(extract, 300) || !File.Exists(frame) || new FileInfo(frame).Length <= 256)
                     return false;
                 return CreateCoverImage(frame, dst, work,
-                    texts ?? new System.Collections.Generic.List<TextItem>())
+                    texts ?? new List<TextItem>())
                     && File.Exists(dst) && new FileInfo(dst).Length > 1024;
             }
             catch (Exception e) { LastError = e.Message; return false; }
@@ -3127,7 +3127,7 @@ namespace VideoSplicerClient
               .Append(string.Join("\n", events.ToArray())).Append("\n");
             string assPath = Path.Combine(dir, prefix + ".ass");
             try {
-                File.WriteAllText(assPath, sb.ToString(), new System.Text.UTF8Encoding(false));
+                File.WriteAllText(assPath, sb.ToString(), new UTF8Encoding(false));
             } catch {
                 return "";
             }
@@ -3280,7 +3280,7 @@ namespace VideoSplicerClient
             // The graph is written to a file and passed with -filter_complex_script, so its length
             // does not enter the command line.
             string filterFile = Path.Combine(dir, "transition_filter.txt");
-            File.WriteAllText(filterFile, string.Join(";\n", filters.ToArray()), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(filterFile, string.Join(";\n", filters.ToArray()), new UTF8Encoding(false));
             string cmd = arguments.ToString() + " -filter_complex_script \"" + filterFile
                 + "\" -map \"[vout]\" -c:v libx264 -preset " + _preset + " -crf " + _crf + " -pix_fmt yuv420p";
             // Without sound the output gets no audio stream at all; Run's mix or mute step may add
@@ -3338,15 +3338,15 @@ namespace VideoSplicerClient
 
 
         private bool ApplyAudioMix(
-            string video, string bgm, List<System.Tuple<TtsAudioClip,string>> ttsClips,
-            List<System.Tuple<SectionAudioEffect,string>> sectionEffects,
+            string video, string bgm, List<Tuple<TtsAudioClip,string>> ttsClips,
+            List<Tuple<SectionAudioEffect,string>> sectionEffects,
             string dst, bool keepAudio, double bgmVol, double ttsVol)
         {
             // Input 0 is the video, then an optional silent source, each voice-over clip, each
             // section effect, and finally the looping music. Each source is brought to 44.1 kHz
             // stereo, delayed to its start, scaled in volume and padded, then everything is mixed
             // with the first input deciding the length.
-            var args = new System.Text.StringBuilder("-y -hide_banner -loglevel error -i \"");
+            var args = new StringBuilder("-y -hide_banner -loglevel error -i \"");
             args.Append(video).Append("\"");
             int silenceIndex = 0;
             int nextInput = 1;
@@ -3412,7 +3412,7 @@ namespace VideoSplicerClient
             // Fewer than two labels means only the base is left and nothing to mix, which counts
             // as a failure.
             if (labels.Count < 2) return false;
-            var mix = new System.Text.StringBuilder();
+            var mix = new StringBuilder();
             foreach (string label in labels) mix.Append(label);
             // amix lowers each input by the number of inputs; multiplying by the same count
             // restores each source's level. For example, three inputs each come in at one third
@@ -3435,7 +3435,7 @@ namespace VideoSplicerClient
         }
 
         // 口播字幕：按标点与行宽把口播文字切段，按字数比例把每段分配到音频时长上，生成 ASS。
-        private string BuildTtsAss(List<System.Tuple<TtsAudioClip,string>> clips,
+        private string BuildTtsAss(List<Tuple<TtsAudioClip,string>> clips,
             TtsSubtitleStyle style, int w, int h, string dir, string prefix, out string fontsDir)
         {
             // Splits each voice-over text into short pieces and gives each piece a share of the
@@ -3628,7 +3628,7 @@ namespace VideoSplicerClient
                 // example, 20 CJK characters with a maximum of 16 give 2 lines of 10.
                 int balancedLines = Math.Max(1, (int)Math.Ceiling(sentenceUnits / (double)maxUnits));
                 double target = sentenceUnits / balancedLines;
-                StringBuilder line = new System.Text.StringBuilder();
+                StringBuilder line = new StringBuilder();
                 double units = 0;
                 for (int i = 0; i < elements.Count; i++) {
                     string ch = elements[i];
