@@ -6,7 +6,7 @@ using Xunit;
 
 namespace VideoSplicerClient.Tests
 {
-    /// <summary>J16: MainForm's 清临时缓存 and 清素材缓存 buttons, with their question answered.</summary>
+    /// <summary>MainForm's 清临时缓存 and 清素材缓存 buttons, with their question answered.</summary>
     public class CacheTests : IDisposable
     {
         private readonly string _savedLog = File.Exists(RunLog) ? File.ReadAllText(RunLog) : null;

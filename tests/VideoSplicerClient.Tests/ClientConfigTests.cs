@@ -4,7 +4,7 @@ using Xunit;
 
 namespace VideoSplicerClient.Tests
 {
-    /// <summary>J17: client.ini beside the executable, read and written by ClientConfig.</summary>
+    /// <summary>client.ini beside the executable, read and written by ClientConfig.</summary>
     public class ClientConfigTests : IDisposable
     {
         private readonly string _saved = File.Exists(ClientConfig.IniPath) ? File.ReadAllText(ClientConfig.IniPath) : null;

@@ -6,9 +6,9 @@ using Xunit;
 namespace VideoSplicerClient.Tests
 {
     /// <summary>
-    /// The program started as a user starts it, against the video server replacement: J4 start with
-    /// the saved token, J5 web sign-in, J7 worker loop with J8 through MainForm.DoTask, J9/J10 the
-    /// material library page with the upload hook, J11/J12 its cover tools.
+    /// The program started as a user starts it, against the video server replacement: start with
+    /// the saved token, web sign-in, the worker loop rendering through MainForm.DoTask, the
+    /// material library page with the upload hook, and its cover tools.
     /// </summary>
     public class ProgramTests
     {

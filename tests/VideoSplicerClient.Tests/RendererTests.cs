@@ -7,7 +7,7 @@ using Xunit;
 
 namespace VideoSplicerClient.Tests
 {
-    /// <summary>J8: Renderer.Run as MainForm.DoTask sets it up, on clips made here with ffmpeg.</summary>
+    /// <summary>Renderer.Run as MainForm.DoTask sets it up, on clips made here with ffmpeg.</summary>
     public class RendererTests
     {
         private static Renderer NewRenderer(string dir)

@@ -7,7 +7,7 @@ using Xunit;
 namespace VideoSplicerClient.Tests
 {
     /// <summary>
-    /// J2 and J3: UpdateManager.RunAtStartup against the update and file host replacement
+    /// UpdateManager.RunAtStartup against the update and file host replacement
     /// (stubs/hosts, after its setup.sh), with the per-user folders in a folder of the test.
     /// </summary>
     public class UpdateTests : IDisposable
